@@ -146,7 +146,7 @@ namespace MSFS.AutoPilot
         {
             if (lane == null) return;
             // Just past the far end of the lane, then off to its right.
-            var near = GeoMath.Destination(lane.ThresholdLat, lane.ThresholdLon,
+            (double Lat, double Lon) near = GeoMath.Destination(lane.ThresholdLat, lane.ThresholdLon,
                 lane.HeadingTrue, (Math.Max(lane.LengthFt, 3000.0) + 600.0) / 6076.0);
             near = GeoMath.Destination(near.Lat, near.Lon,
                 GeoMath.NormalizeDeg(lane.HeadingTrue + 90.0), 300.0 / 6076.0);
@@ -187,7 +187,7 @@ namespace MSFS.AutoPilot
                 // Even indices go right, odd left, at least half the width (100 ft minimum) plus
                 // 120 to 219 ft from the centreline.
                 double sideFt = (i % 2 == 0 ? 1.0 : -1.0) * (Math.Max(100.0, lane.WidthFt) / 2.0 + 120.0 + _rnd.Next(0, 100));
-                var spot = GeoMath.Destination(lane.ThresholdLat, lane.ThresholdLon, lane.HeadingTrue, alongFt / 6076.0);
+                (double Lat, double Lon) spot = GeoMath.Destination(lane.ThresholdLat, lane.ThresholdLon, lane.HeadingTrue, alongFt / 6076.0);
                 spot = GeoMath.Destination(spot.Lat, spot.Lon, GeoMath.NormalizeDeg(lane.HeadingTrue + 90), sideFt / 6076.0);
                 string title = SmallVessels[_rnd.Next(SmallVessels.Length)];
                 // Either bearing along the lane, a little off-axis so they don't all read as one line.

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Net.Http;
 using Microsoft.FlightSimulator.SimConnect;
-using CTrue.FsConnect;
 
 namespace MSFS.AutoPilot
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CTrue.FsConnect;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace MSFS.AutoPilot
@@ -12,7 +11,7 @@ namespace MSFS.AutoPilot
     {
         // ---------- Takeoff checklist -----------------------------------------------------------
 
-        public enum CheckState { Pending, Active, Done, Failed, Skipped }
+        public enum CheckState { Pending, Active, Done, Failed, Skipped, Warning }
 
         public sealed class CheckItem
         {
@@ -130,7 +129,7 @@ namespace MSFS.AutoPilot
         /// <summary>
         /// Per light key: when it was last tried and how many tries so far.
         /// </summary>
-        private readonly Dictionary<string, (DateTime, int)> _lightTries = new Dictionary<string, (DateTime, int)>();
+        private readonly Dictionary<string, (DateTime at, int tries)> _lightTries = new Dictionary<string, (DateTime at, int tries)>();
         /// <summary>
         /// Keys whose give-up has been logged already, so the message is written once per light.
         /// </summary>
@@ -142,6 +141,12 @@ namespace MSFS.AutoPilot
             // Example: "Gate A-12" becomes "gatea12"; null gives an empty string.
             return new string((x ?? "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
         }
+
+        // A parking spot where fuel is served.
+        static bool IsFuel(TaxiNode p) => p.Type == ParkingType.Fuel || p.Type == ParkingType.FuelSelfServe || p.Type == ParkingType.FuelFullServe;
+
+        // Two stands with the same label, letters and digits alone compared.
+        static bool SamePlace(TaxiNode a, TaxiNode b) => LabelKey(a.Label).Length > 0 && LabelKey(a.Label) == LabelKey(b.Label);
 
         // A stand that is usable at all: not on the airfield's bad-stands list and with a radius.
         bool IsUsableStand(TaxiNode p)

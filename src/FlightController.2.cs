@@ -5,7 +5,6 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Threading;
-using CTrue.FsConnect;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace MSFS.AutoPilot

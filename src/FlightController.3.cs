@@ -80,6 +80,18 @@ namespace MSFS.AutoPilot
             return true;
         }
 
+        // Gives the emergency pushback up: says why, leaves the aircraft held on the parking brake.
+        private bool AbandonEmergencyPushback(string why)
+        {
+            Log("Emergency pushback: " + why + " -- parking brake set.");
+            SetParkingBrake(true);
+            return false;
+        }
+
+        // Feet the aircraft has moved from where it stood.
+        private double MovedBack(double lat0, double lon0)
+            => GeoMath.DistanceNm(lat0, lon0, Sim.Latest.PlaneLatitude, Sim.Latest.PlaneLongitude) * 6076;
+
         /// <summary>
         /// The emergency-pushback flags are reset only here, at the start of a whole taxi. A retry
         /// leg entered through RunTaxiLeg keeps them, so each taxi gets at most one automatic

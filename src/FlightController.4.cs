@@ -62,7 +62,7 @@ namespace MSFS.AutoPilot
                 // missing type list skips the loop.
                 foreach (int type in route == null ? gc_in.ParkingTypes ?? new int[0] : new int[0])     // the stand types the aircraft's profile lists, in order
                 {
-                    route = TaxiPlanner.PlanToParking(_taxiNet, s0.PlaneLatitude, s0.PlaneLongitude, s0.PlaneHeadingDegreesTrue, p => p.Type == (ParkingType)type, traffic, Log, viaExit, maxTurnDeg);
+                    route = TaxiPlanner.PlanToParking(_taxiNet, s0.PlaneLatitude, s0.PlaneLongitude, s0.PlaneHeadingDegreesTrue, p => p.Type == type, traffic, Log, viaExit, maxTurnDeg);
                     if (route != null) break;
                 }
                 // With ParkingTypesOnly set and at least one listed type, failing to find one of
@@ -135,7 +135,7 @@ namespace MSFS.AutoPilot
                     AircraftState st;
                     try { st = Sim.Latest; }
                     catch (Exception x) { if (++tickErrors <= 3) Log("Taxi: the sim read failed (" + x.Message + ")."); return; }
-                    try { TaxiDriver.Command c = driver.Tick(st, dt); if (c != null) Sim.SetAxes(c.Rudder, c.AileronElevator); }
+                    try { driver.Tick(st, dt); }
                     catch (Exception x) { Log("Taxi: the steering math failed (" + x.Message + ") -- the brakes will stop the aircraft."); }
                 }, null, 0, 50);
                 Stopwatch elog = Stopwatch.StartNew();

@@ -259,6 +259,6 @@ namespace MSFS.AutoPilot
         }
 
         // Fails a plan source with a message.
-        static ExternalFlightPlan Fail(string message) { throw new PlanFailed(message); }
+        static (ExternalFlightPlan Plan, string DestIcao) Fail(string message) { throw new PlanFailed(message); }
     }
 }

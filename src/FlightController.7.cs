@@ -207,7 +207,7 @@ namespace MSFS.AutoPilot
                     var landDist = HoverTest.FinalFtFor(heli, totalFt, hopKt) / 6076.0;
                     // The FINAL point lies landDist nm behind the threshold, on the reciprocal of
                     // the landing heading.
-                    var pt = GeoMath.Destination(landing.ThresholdLat, landing.ThresholdLon,
+                    (double Lat, double Lon) pt = GeoMath.Destination(landing.ThresholdLat, landing.ThresholdLon,
                         GeoMath.NormalizeDeg(landing.HeadingTrue + 180), landDist);
                     var heliWps = new List<Waypoint>
                     {
@@ -435,6 +435,19 @@ namespace MSFS.AutoPilot
                 if (AircraftProfile.Current != null)
                     CheckFuel(RouteLengthNm(Departure, wps), AircraftProfile.Current.CruiseIas, cruise, notes);
                 SetPlan(landing, wps, notes);
+
+                // The runway has an ILS or RNAV approach in the sim's nav data.
+                bool ApproachProcedures(RunwayInfo e) =>
+                    new[] { "ILS", "RNAV" }.Any(t => NavDatabase.GetApproach(e.AirportIcao, t, e.Name, _ => { }) is { Count: > 0 });
+                // The wind along the runway in kt: positive is headwind, negative tailwind.
+                double ApproachTailwind(RunwayInfo e) =>
+                    s.AmbientWindVelocity * Math.Cos((s.AmbientWindDirection - e.HeadingTrue) * Math.PI / 180);
+                // Ranks the other runways as the airborne plan does: most headwind first.
+                double AutomationDistanceM(RunwayInfo e) => ApproachTailwind(e);
+                // Another runway, long enough, whose circuit lands with no more than 10 kt of tailwind.
+                bool CircuitAlternate(RunwayInfo e) => StraightInCandidate(e) && ApproachTailwind(e) >= -10;
+                // Another runway, long enough to land on.
+                bool StraightInCandidate(RunwayInfo e) => e != landing && !e.IsHelipad && e.LengthFt >= minLandingFt;
             }
             catch (PlanFailed pf)
             {

@@ -433,7 +433,7 @@ namespace MSFS.AutoPilot
 
         bool _departureStale;
         string _jobArrivalIcao;
-        (int seg, string icao) _jobFuelStop;
+        (int jobId, string icao) _jobFuelStop;
         bool _gateToGateForStop;
 
         /// <summary>Fresh copies for the UI and the bridge, with the live sim state

@@ -21,15 +21,15 @@ namespace MSFS.AutoPilot
         private double _prevError;
         private bool _hasPrev;
 
-        public PidController(double kp, double ki, double kd, double outMin, double outMax)
+        public PidController(double kp, double ki, double kd, double outputMin, double outputMax)
         {
             Kp = kp;
             Ki = ki;
             Kd = kd;
-            OutputMin = outMin;
-            OutputMax = outMax;
-            IntegralMin = outMin;
-            IntegralMax = outMax;
+            OutputMin = outputMin;
+            OutputMax = outputMax;
+            IntegralMin = outputMin;
+            IntegralMax = outputMax;
         }
 
         public void Reset()

@@ -1,0 +1,7 @@
+namespace MSFS.AutoPilot
+{
+    public static class SimFlightFile
+    {
+        public static TaxiNode ArrivalStand(string icao) => null;
+    }
+}
