@@ -55,9 +55,9 @@ namespace MSFS.AutoPilot
             // null.
             try
             {
-                // Forward slashes are turned into backslashes so "x/H125_V2/aircraft.cfg" still
-                // gives "h125_v2".
-                string dir = System.IO.Path.GetDirectoryName(path.Trim().Replace('/', '\\'));
+                // Backslashes are turned into forward slashes, a separator on every platform, so
+                // "x\\H125_V2\\aircraft.cfg" still gives "h125_v2" under Mono too.
+                string dir = System.IO.Path.GetDirectoryName(path.Trim().Replace('\\', '/'));
                 string folder = string.IsNullOrEmpty(dir) ? null : System.IO.Path.GetFileName(dir);
                 return string.IsNullOrWhiteSpace(folder) ? null : folder.ToLowerInvariant();
             }

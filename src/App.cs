@@ -569,6 +569,9 @@ namespace MSFS.AutoPilot {
                 if (ok)
                 {
                     _settings.Callsign = reply.TryGetValue("callsign", out var cs) ? cs as string ?? "" : "";
+                    // The account's flags: the Aircraft tab, and the test group for profiles.
+                    AircraftSettings.SetEnabled(reply.TryGetValue("aircraftTab", out var at) && at is bool atOn && atOn);
+                    ProfileBundle.SetTestGroup(reply.TryGetValue("testGroup", out var tg) && tg is bool tgOn && tgOn);
                     _settings.LastVerifiedUtc = DateTime.UtcNow.ToString("o");
                     _settings.Save();
                     _state = LicenseState.Licensed;

@@ -52,8 +52,8 @@ namespace MSFS.AutoPilot
                 Console.ReadLine();
 
                 // Start is retried until it succeeds; each failure waits for ENTER before the next
-                // try.
-                while ((err = ap.Start(false)) != null) { Log(err); Log("Press ENTER to try again."); Console.ReadLine(); }
+                // try, and the end of input gives up.
+                while ((err = ap.Start(false)) != null) { Log(err); Log("Press ENTER to try again."); if (Console.ReadLine() == null) return; }
                 // The key is polled every 50 ms so Q acts within a frame or two, and the loop ends
                 // as soon as the state leaves Flying.
                 while (ap.State == AppState.Flying)

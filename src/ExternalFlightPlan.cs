@@ -176,7 +176,7 @@ namespace MSFS.AutoPilot
             return (lat, lon);
         }
 
-        // SimBrief -- fetches the user's latest generated plan: route, fixes and cruise level.
+        // SimBrief -- fetches the user's latest generated plan: route, fixes and cruise level. MISAVIA_SIMBRIEF (in the environment) overrides the server.
         public static ExternalFlightPlan LoadSimBrief(string username, Action<string> log)
         {
             try
@@ -186,7 +186,7 @@ namespace MSFS.AutoPilot
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 string xml;
                 using (var wc = new WebClient())
-                    xml = wc.DownloadString("https://www.simbrief.com/api/xml.fetcher.php?username="
+                    xml = wc.DownloadString((Environment.GetEnvironmentVariable("MISAVIA_SIMBRIEF") ?? "https://www.simbrief.com").TrimEnd('/') + "/api/xml.fetcher.php?username="
                                             + Uri.EscapeDataString(username));
                 var doc = XDocument.Parse(xml).Root;
                 if (doc == null) { log("SimBrief returned an empty plan."); return null; }

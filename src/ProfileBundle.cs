@@ -20,13 +20,13 @@ namespace MSFS.AutoPilot
             "<RSAKeyValue><Modulus>wyRofFHllvvWw3MTQDqTV6uskY7N/tXZjvDLxuC4C7XaW6Jbn42aStxyi9LnpDS/dZqJK63VjViAa48UH4gIHZpDpsA0W9qu03IzdAn/7V3Q8LQUqpyCiJ5hbcjYDf9vM/cGKsVJlrUDLqz+zTGO2XcLPGYfBsxw8V4K87HroMlTpPgPYxwyvVsNQ6rEybtTg/RiQB97OmuhpfSTNis1T7ebjTfF7ebTFuaSn5/VAxv6IyWsjMZBQg8VgFB6PM/Hji6eJXWft8EoCWhAHBFlwPn+i2Jyz2RWBpAv80H6InEKm7l/IsI4h4oAdFtaIFPBoLpAzT7vBNQ5q+QWaBMAH1o2n/c+M6cd2EQ1Skbs6R012D9FgwB4UAVcBIqL9azug5i8NtGvlrePHZjGz5dpm4n+VLI/BNbfQKOoKw88s4NtvShCXwQuFfLisjKJIzohHOTg5iYqO7BWnp0fJPk7CF5xDOYBe9N5yHQVPVDifh3djSu33cUisUK2BY35bsbd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         public const string StampFile = "bundle-version.txt";
         const string MainName = "profiles.json", TestName = "profiles-test.json";
-        static readonly string DataDir;
-        static readonly string TestFlagPath;
+        static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Misavia", "profiles");
+        static readonly string TestFlagPath = Path.Combine(DataDir, "test-group.txt");
         // A test-group account prefers profiles-test.json when the server has one newer than
         // profiles.json.
         public static long Version { get; private set; }
-        public static long ShippedVersion { get; }
-        public static int AppVersion { get; }
+        public static long ShippedVersion { get; } = ReadStamp();
+        public static int AppVersion { get; } = typeof(ProfileBundle).Assembly.GetName().Version.Major;
         static bool Enabled { get { return ShippedVersion > 0 || Environment.GetEnvironmentVariable("MISAVIA_SERVER_PROFILES") == "1"; } }
 
         public static string Status
@@ -38,7 +38,7 @@ namespace MSFS.AutoPilot
             }
         }
 
-        static volatile bool _testGroup;
+        static volatile bool _testGroup = File.Exists(TestFlagPath);
         static readonly AutoResetEvent Wake = new AutoResetEvent(false);
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         // Guards Version and the files between the background worker and readers.
@@ -46,9 +46,9 @@ namespace MSFS.AutoPilot
         static Thread _thread;
         static Action<string> _log;
 
-        static Dictionary<string, string> _files;
+        static Dictionary<string, string> _files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public static DateTime CheckedAt { get; private set; }
-        // The profile files of the bundle in use, by name. Null until a bundle has been used.
+        // The profile files of the bundle in use, by name. Empty until a bundle has been used.
         public static IReadOnlyDictionary<string, string> Files { get { lock (Gate) return _files; } }
         static readonly ManualResetEventSlim FetchDone = new ManualResetEventSlim(false);
 

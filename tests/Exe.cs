@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// The program's window serves one port and holds a single-instance lock, so test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MSFS.AutoPilot.Tests
 {
     /// <summary>Starts the built program under Mono the way a user does, from its own folder.</summary>

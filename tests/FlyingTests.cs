@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace MSFS.AutoPilot.Tests
+{
+    /// <summary>In-process tests share the stand-in's world and the current profile, so they run one at a time.</summary>
+    [CollectionDefinition("Sim")] public class SimCollection { }
+
+    /// <summary>The stand-in sim as these tests drive it: its event log, its user aircraft's variables, the profile in use.</summary>
+    static class Stand
+    {
+        /// <summary>The stand-in reads world.json beside its own assembly, which the test runner shadow-copies to a
+        /// folder of its own: the world is put there, and the event log it names is written there.</summary>
+        static readonly string WorldDir = Path.GetDirectoryName(typeof(Microsoft.FlightSimulator.SimConnect.SimConnect).Assembly.Location);
+        static readonly string EventLog = Path.Combine(WorldDir, "simconnect-events.log");
+        static InputEvents _vars;
+
+        static Stand()
+        {
+            string world = Path.Combine(WorldDir, "world.json");
+            if (!File.Exists(world)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "world.json"), world);
+        }
+
+        /// <summary>Call before anything connects.</summary>
+        public static void Init() { }
+
+        /// <summary>Where the event log ends now; Events(mark) reads what came after.</summary>
+        public static long Mark() => File.Exists(EventLog) ? new FileInfo(EventLog).Length : 0;
+
+        public static List<string> Events(long mark)
+        {
+            if (!File.Exists(EventLog)) return new List<string>();
+            using (var f = new FileStream(EventLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                f.Seek(mark, SeekOrigin.Begin);
+                return new StreamReader(f).ReadToEnd().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            }
+        }
+
+        /// <summary>Values sent for one event since the mark.</summary>
+        public static List<double> Sent(long mark, string evt) =>
+            Events(mark).Where(l => l.StartsWith(evt + " ")).Select(l => double.Parse(l.Substring(evt.Length + 1), System.Globalization.CultureInfo.InvariantCulture)).ToList();
+
+        /// <summary>Sets a variable of the user aircraft in the stand-in's world, through the program's own input-events client.</summary>
+        public static void Set(string simVar, double value)
+        {
+            if (_vars == null) _vars = InputEvents.Open(_ => { });
+            _vars.SetVarUnit(simVar, value, "number");
+        }
+
+        public static void Set(params (string simVar, double value)[] vars) { foreach (var (v, x) in vars) Set(v, x); }
+
+        /// <summary>Makes this the profile in use, as SelectFor would.</summary>
+        public static void Use(AircraftProfile p) => typeof(AircraftProfile).GetProperty(nameof(AircraftProfile.Current)).SetValue(null, p);
+
+        /// <summary>A light single's flying numbers.</summary>
+        public static AircraftProfile Single() => new AircraftProfile
+        {
+            Name = "Test single", RotateIas = 55, ClimbIas = 75, CruiseIas = 110, PatternIas = 90, DownwindDescentIas = 80,
+            BaseLegIas = 75, ApproachIas = 65, RotatePitchDeg = 8, FlarePitchIncreaseDeg = 4, ThrottleBaseline = 8000,
+            DownwindFlaps = 1, BaseFlaps = 2, LandingFlaps = 3, RolloutStopHoldSec = 1,
+        };
+
+        public static SimInterface Connect()
+        {
+            var sim = new SimInterface();
+            sim.Connect("Tests");
+            sim.StartPolling(50);
+            Assert.True(Until(() => sim.HaveState, 5), "no data from the stand-in");
+            return sim;
+        }
+
+        public static bool Until(Func<bool> done, double seconds)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done()) { if (DateTime.UtcNow > end) return false; Thread.Sleep(50); }
+            return true;
+        }
+
+        /// <summary>The log lines written since the mark.</summary>
+        public static List<string> LogSince(int mark) => FlightLog.RecentMessages(200).Skip(mark).ToList();
+        public static int LogMark() => FlightLog.RecentMessages(200).Count;
+    }
+
+    [Collection("Sim")]
+    public class FlyingTests
+    {
+        public FlyingTests() { Stand.Init(); }
+
+        static RunwayInfo Runway(string name) => RunwayDatabase.GetRunwayEnds("KSEA", _ => { }).Single(r => r.Name == name);
+
+        /// <summary>A snapshot at a point so far along the runway's centreline (nm, + past the threshold), so high above it.</summary>
+        static AircraftState On(RunwayInfo r, double alongNm, double radioFt, double ias, double vs = 0)
+        {
+            var (lat, lon) = GeoMath.Destination(r.ThresholdLat, r.ThresholdLon, alongNm >= 0 ? r.HeadingTrue : GeoMath.NormalizeDeg(r.HeadingTrue + 180), Math.Abs(alongNm));
+            return At(lat, lon, r.ElevationFt + radioFt, radioFt, r.HeadingTrue, ias, vs);
+        }
+
+        static AircraftState At(double lat, double lon, double alt, double radioFt, double hdg, double ias, double vs = 0) => new AircraftState
+        {
+            PlaneLatitude = lat, PlaneLongitude = lon, PlaneAltitude = alt, RadioHeight = radioFt, PlaneHeadingDegreesTrue = hdg,
+            AirspeedIndicated = ias, AirspeedTrue = ias, GroundVelocity = ias, VerticalSpeed = vs, SimOnGround = radioFt <= 0 ? 1 : 0,
+            SimulationRate = 1, EngineCombustion1 = 1, GeneralEngRpm1 = 2300, EngineCount = 1, GearPercentExtended = 1, MagVar = 15,
+        };
+
+        static AutoPilotBrain Brain(SimInterface sim)
+        {
+            Stand.Use(Stand.Single());
+            return new AutoPilotBrain(sim);
+        }
+
+        /// <summary>Ticks the aircraft onto each leg's point in turn, so each is captured.</summary>
+        static void FlyLegs(AutoPilotBrain brain, RunwayInfo rw, IEnumerable<Waypoint> legs)
+        {
+            foreach (var wp in legs)
+                brain.Tick(At(wp.Lat, wp.Lon, wp.TargetAltitudeMsl, wp.TargetAltitudeMsl - rw.ElevationFt, rw.HeadingTrue, wp.TargetIas), 0.1);
+        }
+
+        static AircraftState Beside(AircraftState s, double rightNm)
+        {
+            var (lat, lon) = GeoMath.Destination(s.PlaneLatitude, s.PlaneLongitude, GeoMath.NormalizeDeg(s.PlaneHeadingDegreesTrue + 90), rightNm);
+            s.PlaneLatitude = lat; s.PlaneLongitude = lon;
+            return s;
+        }
+
+        [Fact]
+        public void GoAroundsFlyANewCircuitUntilTheLimitThenHoldOverTheField()
+        {
+            using (var sim = Stand.Connect())
+            {
+                var p = Stand.Single();
+                p.MaxGoArounds = 2;
+                Stand.Use(p);
+                var brain = new AutoPilotBrain(sim);
+                var rw = Runway("16L");
+                var circuit = FlightPlanBuilder.BuildPattern(rw.ThresholdLat, rw.ThresholdLon, rw.HeadingTrue, rw.ElevationFt, rw.LengthFt);
+                brain.ArmAirborne(On(rw, -3, 1000, 90), rw, new List<Waypoint>());
+                Assert.Equal("Not on final (phase Enroute).", brain.ForceGoAround());
+                brain.Tick(On(rw, -3, 1000, 90), 0.1);
+                Assert.Equal(FlightPhase.FinalApproach, brain.Phase);
+
+                // 1: asked for (developer builds).
+                Assert.Null(brain.ForceGoAround());
+                brain.Tick(On(rw, -2, 700, 65), 0.1);
+                Assert.Equal(FlightPhase.Enroute, brain.Phase);
+                FlyLegs(brain, rw, circuit);                  // a fresh circuit back to final
+                Assert.Equal(FlightPhase.FinalApproach, brain.Phase);
+
+                // 2: not stable at the gate -- 0.2 nm off the centreline at 250 ft.
+                brain.Tick(Beside(On(rw, -1, 250, 65, -500), 0.2), 0.1);
+                Assert.Equal(FlightPhase.Enroute, brain.Phase);
+                FlyLegs(brain, rw, circuit);
+
+                // 3: over the limit (past the threshold still 150 ft up): a racetrack over the field.
+                brain.Tick(On(rw, 0.5, 150, 65), 0.1);
+                brain.Tick(On(rw, 0.6, 200, 70, 500), 0.1);
+                Assert.Equal(FlightPhase.Enroute, brain.Phase);
+                Assert.StartsWith("Enroute to HOLD", brain.LastTargetDescription);
+
+                var log = FlightLog.RecentMessages(200);
+                Assert.Contains(log, l => l.Contains("GO-AROUND (1): forced for a test"));
+                Assert.Contains(log, l => l.Contains("GO-AROUND (2): not stabilized at 500 ft (1215 ft off the centerline)"));
+                Assert.Contains(log, l => l.Contains("GO-AROUND (3): passed the runway threshold still 150 ft up") && l.Contains("limit 2"));
+            }
+        }
+
+        [Fact]
+        public void BrainRejectsTheTakeoffOrHandsOverWhatItCannotFly()
+        {
+            using (var sim = Stand.Connect())
+            {
+                var p = Stand.Single();
+                p.HoldOnStaleData = true;
+                Stand.Use(p);
+                var brain = new AutoPilotBrain(sim);
+                var rw = Runway("16L");
+                double clock = 0;
+                AircraftState T(AircraftState s) { s.SimulationTime = clock += 0.1; return s; }
+
+                // Rolling 40 deg off the runway heading: rejected, braked to a stop.
+                brain.Arm(rw, rw, new List<Waypoint>());
+                var off = On(rw, 0.05, 0, 20);
+                off.PlaneHeadingDegreesTrue += 40;
+                long mark = Stand.Mark();
+                brain.Tick(T(off), 0.1);
+                Assert.StartsWith("takeoff rejected: heading 220", brain.AbortReason);
+                brain.Tick(T(On(rw, 0.1, 0, 2)), 0.1);
+                Assert.Equal(FlightPhase.Done, brain.Phase);
+                Assert.NotEmpty(Stand.Sent(mark, "BRAKES"));
+                Assert.False(brain.HandOverNow);
+
+                // Airborne with the airspeed near zero: the pitot is blocked, the pilot gets it.
+                brain.Arm(rw, rw, new List<Waypoint>());
+                brain.Tick(T(On(rw, 0.3, 40, 10)), 0.1);
+                Assert.True(brain.HandOverNow);
+                Assert.Contains("pitot tube is blocked", brain.AbortReason);
+
+                // Slew mode on.
+                brain.Arm(rw, rw, new List<Waypoint>());
+                var slew = On(rw, 0.01, 0, 0);
+                slew.IsSlewActive = 1;
+                brain.Tick(T(slew), 0.1);
+                Assert.True(brain.HandOverNow);
+                Assert.Contains("slew mode is on", brain.AbortReason);
+
+                // The sim's clock stops (paused or frozen): the controls are left alone until it runs again.
+                brain.Arm(rw, rw, new List<Waypoint>());
+                brain.Tick(T(On(rw, 0.01, 0, 0)), 0.1);
+                var frozen = On(rw, 0.01, 0, 0);
+                frozen.SimulationTime = clock;
+                for (int i = 0; i < 3; i++) brain.Tick(frozen, 0.1);
+                mark = Stand.Mark();
+                for (int i = 0; i < 5; i++) brain.Tick(frozen, 0.1);
+                Assert.Empty(Stand.Events(mark));
+                brain.Tick(T(On(rw, 0.01, 0, 0)), 0.1);
+                Assert.NotEmpty(Stand.Sent(mark, "THROTTLE_SET"));
+                Assert.Contains(FlightLog.RecentMessages(20), l => l.Contains("Sim running again after"));
+            }
+        }
+
+        [Fact]
+        public void PilotHeadingAltitudeAndSpeedHoldEnRouteAndEndAtTheCircuit()
+        {
+            Assert.Equal("Misavia isn't flying.", new FlightController().SetHeadingOverride(200));
+            using (var sim = Stand.Connect())
+            {
+                var brain = Brain(sim);
+                var rw = Runway("16L");
+                var (lat, lon) = GeoMath.Destination(rw.ThresholdLat, rw.ThresholdLon, GeoMath.NormalizeDeg(rw.HeadingTrue + 180), 20);
+                var route = new List<Waypoint> { new Waypoint("WP1", lat, lon, rw.ElevationFt + 3000, 110) };
+                route.AddRange(FlightPlanBuilder.BuildPattern(rw.ThresholdLat, rw.ThresholdLon, rw.HeadingTrue, rw.ElevationFt, rw.LengthFt));
+                var (lat0, lon0) = GeoMath.Destination(lat, lon, 0, 10);
+                var cruise = At(lat0, lon0, rw.ElevationFt + 3000, 3000, 180, 110);
+                brain.ArmAirborne(cruise, rw, route);
+
+                brain.Tick(cruise, 0.1);
+                Assert.InRange(Math.Abs(brain.LastAileronCmd), 0, 100);      // on course to WP1, wings level
+                brain.HeadingOverrideMag = 200;
+                brain.AltitudeOverrideFt = 4500;
+                brain.SpeedOverrideKt = 100;
+                brain.Tick(cruise, 0.1);
+                Assert.Contains("brg 215", brain.LastTargetDescription);      // 200 magnetic, 15 deg east variation
+                Assert.Contains("alt 4500, 100 kt, flying your heading 200, your altitude 4500 ft, your speed 100 kt", brain.LastTargetDescription);
+                Assert.True(Math.Abs(brain.LastAileronCmd) > 1000, "not turning to the pilot's heading");
+
+                FlyLegs(brain, rw, route.Take(1));                                 // WP1 reached: next is the circuit
+                brain.Tick(cruise, 0.1);
+                Assert.True(double.IsNaN(brain.HeadingOverrideMag) && double.IsNaN(brain.AltitudeOverrideFt) && double.IsNaN(brain.SpeedOverrideKt));
+                Assert.StartsWith("Enroute to UPWIND", brain.LastTargetDescription);
+            }
+        }
+
+        [Fact]
+        public void BrainFliesAPlannedCircuitFromTakeoffRollToAStop()
+        {
+            using (var sim = Stand.Connect())
+            {
+                var brain = Brain(sim);
+                var rw = Runway("16L");
+                var route = FlightPlanBuilder.BuildPattern(rw.ThresholdLat, rw.ThresholdLon, rw.HeadingTrue, rw.ElevationFt, rw.LengthFt);
+                long mark = Stand.Mark();
+                brain.Arm(rw, rw, route);
+                var phases = new List<FlightPhase>();
+                void Tick(AircraftState s) { brain.Tick(s, 0.1); if (phases.LastOrDefault() != brain.Phase) phases.Add(brain.Phase); }
+
+                Tick(On(rw, 0.01, 0, 0));                  // held on the runway: takeoff power
+                Tick(On(rw, 0.1, 0, 40));
+                Tick(On(rw, 0.2, 0, 56));                  // rotate speed
+                Tick(On(rw, 0.3, 100, 70, 700));            // off the ground and climbing
+                foreach (var wp in route)                  // each leg captured as the aircraft reaches its point
+                    Tick(At(wp.Lat, wp.Lon, wp.TargetAltitudeMsl, wp.TargetAltitudeMsl - rw.ElevationFt, rw.HeadingTrue, wp.TargetIas));
+                Tick(On(rw, -0.05, 15, 65, -500));          // short final, low: the flare
+                Tick(On(rw, 0.1, 5, 60, -200));
+                Tick(On(rw, 0.15, 0, 55));                 // touchdown: the rollout
+                for (int i = 0; i < 12; i++) Tick(On(rw, 0.5, 0, 2));   // slowed below 3 kt for a second
+                Tick(On(rw, 0.5, 0, 0));
+
+                Assert.Equal(new[] { FlightPhase.TakeoffRoll, FlightPhase.Rotate, FlightPhase.Enroute, FlightPhase.FinalApproach,
+                    FlightPhase.Flare, FlightPhase.Rollout, FlightPhase.Done }, phases.ToArray());
+                Assert.Contains(16383.0, Stand.Sent(mark, "THROTTLE_SET"));                 // takeoff power
+                Assert.Contains(Stand.Sent(mark, "ELEVATOR_SET"), v => v < -1000);         // the rotation pulls the nose up
+                Assert.NotEmpty(Stand.Sent(mark, "AILERON_SET"));
+                Assert.NotEmpty(Stand.Sent(mark, "BRAKES"));                                // braking in the rollout
+                Assert.Equal(new[] { "THROTTLE_SET 0", "ELEVATOR_SET 0", "AILERON_SET 0", "RUDDER_SET 0" }, Stand.Events(mark).Skip(Stand.Events(mark).Count - 4));
+            }
+        }
+    }
+}
