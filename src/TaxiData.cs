@@ -29,6 +29,7 @@ namespace MSFS.AutoPilot
         public double Lat, Lon;   // already offset to a usable lat/lon, no one else's arithmetic needed downstream
         public string Label;      // parking only — "Gate A 31", "Fuel 3", "Dock 32", "NE parking 1"
         public double HeadingTrue; // parking only — the spot's heading
+        public override string ToString() => Label;
     }
 
     /// <summary>One taxi path; <c>Type</c> 2 is a runway path.</summary>

@@ -54,6 +54,12 @@ namespace MSFS.AutoPilot.Tests
 
         public static void Set(params (string simVar, double value)[] vars) { foreach (var (v, x) in vars) Set(v, x); }
 
+        /// <summary>The user aircraft as world.json has it: parked at KSEA, nose east, brake set.</summary>
+        public static void Park() => Set(("PLANE LATITUDE", 47.446934), ("PLANE LONGITUDE", -122.302127), ("PLANE ALTITUDE", 437),
+            ("PLANE ALT ABOVE GROUND", 4), ("PLANE HEADING DEGREES TRUE", 90), ("SIM ON GROUND", 1), ("GROUND VELOCITY", 0),
+            ("AIRSPEED INDICATED", 0), ("AIRSPEED TRUE", 0), ("VERTICAL SPEED", 0), ("PITOT ICE PCT", 0), ("BRAKE PARKING POSITION", 1),
+            ("PUSHBACK STATE", 3), ("GENERAL ENG COMBUSTION:1", 0), ("GENERAL ENG RPM:1", 0), ("AI CONTROLS", 0), ("ROTOR RPM PCT:1", 0));
+
         /// <summary>Makes this the profile in use, as SelectFor would.</summary>
         public static void Use(AircraftProfile p) => typeof(AircraftProfile).GetProperty(nameof(AircraftProfile.Current)).SetValue(null, p);
 
@@ -252,6 +258,101 @@ namespace MSFS.AutoPilot.Tests
                 Assert.True(double.IsNaN(brain.HeadingOverrideMag) && double.IsNaN(brain.AltitudeOverrideFt) && double.IsNaN(brain.SpeedOverrideKt));
                 Assert.StartsWith("Enroute to UPWIND", brain.LastTargetDescription);
             }
+        }
+
+        [Fact]
+        public void EverySnapshotGoesThroughTheAirspeedGuardAndTheCrashCheck()
+        {
+            var p = Stand.Single();
+            p.AirspeedFromTasWhenIced = true;
+            Stand.Use(p);
+            Stand.Park();
+            using (var sim = Stand.Connect())
+            {
+                // Iced pitot in the air: the indicator's 40 kt is replaced by true airspeed's 120 kt at 3000 ft.
+                Stand.Set(("SIM ON GROUND", 0), ("PLANE ALT ABOVE GROUND", 2563), ("PLANE ALTITUDE", 3000), ("AIRSPEED TRUE", 120),
+                    ("AIRSPEED INDICATED", 40), ("PITOT ICE PCT", 60));
+                Assert.True(Stand.Until(() => Math.Abs(sim.Latest.AirspeedIndicated - 120 / 1.06) < 0.1, 3), "the iced indicator wasn't replaced");
+                Assert.Contains(FlightLog.RecentMessages(50), l => l.StartsWith("[") && l.Contains("Airspeed: the indicator reads 40 kt, true airspeed says 113 kt"));
+                // Back on the ground the indicator is believed again.
+                Stand.Set(("SIM ON GROUND", 1), ("PLANE ALT ABOVE GROUND", 4), ("PLANE ALTITUDE", 437));
+                Assert.True(Stand.Until(() => sim.Latest.AirspeedIndicated == 40, 3), "the indicator wasn't restored");
+
+                // Rolling at 80 kt, then stopped dead: a crash, called once it has held 5 s.
+                Assert.True(Stand.Until(() => !CrashDetector.Quiet, 25));
+                Stand.Set("GROUND VELOCITY", 80);
+                Thread.Sleep(500);
+                Stand.Set("GROUND VELOCITY", 0);
+                Assert.False(CrashDetector.DetectedWithin(3));
+                Assert.True(Stand.Until(() => CrashDetector.DetectedWithin(10), 8), "no crash called");
+                Assert.StartsWith("stopped dead: from 60+ kt to 0 kt", CrashDetector.LastReason);
+            }
+            Stand.Park();
+        }
+
+        /// <summary>Whether the stand-in's world still has this object (asked as the sim's own client would).</summary>
+        static bool Exists(uint objectId)
+        {
+            var handle = new AutoResetEvent(false);
+            using (var sc = new Microsoft.FlightSimulator.SimConnect.SimConnect("Tests.Look", IntPtr.Zero, 0, handle, 0))
+            {
+                bool? found = null;
+                sc.OnRecvSimobjectData += (_, d) => found = true;
+                sc.OnRecvException += (_, e) => found = false;
+                sc.AddToDataDefinition(Look.Pos, "PLANE LATITUDE", "degrees", Microsoft.FlightSimulator.SimConnect.SIMCONNECT_DATATYPE.FLOAT64, 0, Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_UNUSED);
+                sc.RegisterDataDefineStruct<double>(Look.Pos);
+                sc.RequestDataOnSimObject(Look.Pos, Look.Pos, objectId, Microsoft.FlightSimulator.SimConnect.SIMCONNECT_PERIOD.ONCE, 0, 0, 0, 0);
+                Assert.True(Stand.Until(() => { if (handle.WaitOne(10)) sc.ReceiveMessage(); return found != null; }, 2));
+                return found.Value;
+            }
+        }
+        enum Look { Pos = 1 }
+
+        [Fact]
+        public void AiPilotsPlaceTheTestPilotAndNetworkTrafficAndTakeThemAway()
+        {
+            // The test pilot is read once, when the class is first used.
+            Environment.SetEnvironmentVariable("MISAVIA_TEST_PILOT", "1");
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(AiPilots).TypeHandle);
+            Environment.SetEnvironmentVariable("MISAVIA_TEST_PILOT", null);
+            Stand.Park();
+            int before = AiTraffic.Around(10000, _ => { }).Count;
+            var (lat, lon) = GeoMath.Destination(47.446934, -122.302127, 0, 1);
+            var flights = new List<TrafficFlight> { new TrafficFlight { Id = "n1", Callsign = "NET1", Aircraft = "Cessna 152 Asobo", Lat = lat, Lon = lon, Alt = 2000, Gs = 100, Hdg = 90 } };
+            bool on = true;
+            AiPilots.Start(() => (47.446934, -122.302127), () => flights, () => on);
+
+            Assert.True(Stand.Until(() => AiPilots.Count == 2, 10), "placed: " + AiPilots.Count);
+            var around = AiTraffic.Around(10000, _ => { });
+            Assert.Equal(before + 2, around.Count);
+            Assert.Contains(around, a => GeoMath.DistanceNm(a.Lat, a.Lon, 47.446934, -122.302127) > 1.9);   // the test pilot's 2 nm circle
+            var log = FlightLog.RecentMessages(100);
+            Assert.Contains(log, l => l.Contains("Pilots in sim: TEST1 placed"));
+            Assert.Contains(log, l => l.Contains("Pilots in sim: NET1 placed (Cessna 152 Asobo)"));
+
+            on = false;                                        // the setting turned off
+            Assert.True(Stand.Until(() => AiPilots.Count == 0, 5));
+            Assert.True(Stand.Until(() => AiTraffic.Around(10000, _ => { }).Count == before, 5));
+            Assert.Contains(FlightLog.RecentMessages(50), l => l.Contains("Pilots in sim: 2 removed (setting turned off)"));
+        }
+
+        [Fact]
+        public void AiVesselsAreCreatedBesideTheLaneAndRemoved()
+        {
+            var rw = Runway("16L");
+            var log = new List<string>();
+            uint one = AiVessels.Spawn("Microsoft_Ships_Elcano_1", rw.ThresholdLat, rw.ThresholdLon, 90, log.Add);
+            Assert.NotEqual(0u, one);
+            Assert.True(Exists(one));
+            Assert.Equal(0u, AiVessels.Spawn("No such ship", rw.ThresholdLat, rw.ThresholdLon, 90, log.Add));
+            Assert.Contains("Vessels: the sim didn't create No such ship (SimConnect exception 19).", log);
+
+            AiVessels.SpawnBesideLane(rw, 3, log.Add);
+            Assert.Contains("Vessels: 3 on the water beside KSEA 16L (profile WaterLandingVessels).", log);
+            Assert.Equal(4, AiVessels.Count);
+            AiVessels.RemoveAll(log.Add);
+            Assert.Contains("Vessels: 4 removed.", log);
+            Assert.False(Exists(one));
         }
 
         [Fact]

@@ -38,7 +38,10 @@ namespace MSFS.AutoPilot.Tests
 
             string display = Environment.GetEnvironmentVariable("DISPLAY");
             if (string.IsNullOrEmpty(display))
+            {
                 _xvfb = Process.Start(new ProcessStartInfo("Xvfb", (display = ":97") + " -nolisten tcp") { UseShellExecute = false });
+                for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X97"); i++) Thread.Sleep(100);
+            }
             // Another window still serving the port (a test run before this one) is waited out.
             for (int i = 0; i < 60 && Answers(); i++) Thread.Sleep(2000);
             var psi = new ProcessStartInfo("mono", "--debug MSFS.AutoPilot.exe")
@@ -113,8 +116,8 @@ namespace MSFS.AutoPilot.Tests
             uint a = 1, b = 0;
             foreach (byte x in raw) { a = (a + x) % 65521; b = (b + a) % 65521; }
             Be(z, b << 16 | a);
-            var png = new MemoryStream(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            png.Position = 8;
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
             Chunk(png, "IHDR", new byte[] { 0, 0, 1, 0, 0, 0, 1, 0, 8, 0, 0, 0, 0 });
             Chunk(png, "IDAT", z.ToArray());
             Chunk(png, "IEND", new byte[0]);

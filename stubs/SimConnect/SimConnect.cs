@@ -311,7 +311,7 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         // ---- flights ------------------------------------------------------------------------------
 
-        /// <summary>Writes the user aircraft's variables, with the title and description, to a plain JSON file.</summary>
+        /// <summary>Writes the user aircraft's variables, with the title and description, to a plain JSON file NAME.FLT.</summary>
         public void FlightSave(string szFileName, string szTitle, string szDescription, uint Flags)
         {
             lock (_gate)
@@ -321,6 +321,8 @@ namespace Microsoft.FlightSimulator.SimConnect
                 {
                     Dictionary<string, object> vars;
                     lock (World.Gate) vars = new Dictionary<string, object>(_world.User.Vars);
+                    // The sim names the file it writes NAME.FLT.
+                    if (!szFileName.EndsWith(".FLT", StringComparison.OrdinalIgnoreCase)) szFileName += ".FLT";
                     File.WriteAllText(szFileName, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                         { ["title"] = szTitle, ["description"] = szDescription, ["user"] = vars }));
                 }
