@@ -1,96 +1,51 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace MSFS.AutoPilot.Tests
 {
     public class AtcTests
     {
-        const string Url = "http://localhost:8766";
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-
         [Fact]
         public void AtcRoutesOfTheWindowAnswer()
         {
-            // A settings file with a push-to-talk key bound (Right Ctrl), in a home of the test's own.
-            string home = Exe.TempDir(), data = Path.Combine(home, ".local", "share");
-            Directory.CreateDirectory(Path.Combine(data, "Misavia"));
-            string settings = Path.Combine(data, "Misavia", "settings.json");
-            File.WriteAllText(settings, "{\"AtcPttKey\":\"key:163\"}");
-            Process xvfb = null;
-            string display = Environment.GetEnvironmentVariable("DISPLAY");
-            if (string.IsNullOrEmpty(display))
+            using (var w = new Window())
             {
-                xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1") { UseShellExecute = false, RedirectStandardOutput = true });
-                display = ":" + xvfb.StandardOutput.ReadLine();
-            }
-            // The window of another test class may still be closing: its port is waited for.
-            for (int i = 0; ; i++)
-            {
-                try { var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 8766); l.Start(); l.Stop(); break; }
-                catch (System.Net.Sockets.SocketException) when (i < 120) { Thread.Sleep(1000); }
-            }
-            var psi = new ProcessStartInfo("mono", "MSFS.AutoPilot.exe") { UseShellExecute = false, WorkingDirectory = Exe.Dir, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["HOME"] = home;
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = data;
-            psi.EnvironmentVariables["DISPLAY"] = display;
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var app = Process.Start(psi);
-            app.BeginOutputReadLine();
-            using (var http = new WebClient())
-            try
-            {
-                Dictionary<string, object> Get(string path) => Json.Deserialize<Dictionary<string, object>>(http.DownloadString(Url + path));
-                Dictionary<string, object> Ptt() => (Dictionary<string, object>)((Dictionary<string, object>)Get("/api/status")["atc"])["ptt"];
-                string Post(string path, string body)
-                {
-                    http.Headers["Origin"] = Url;
-                    http.Headers["Content-Type"] = "application/json";
-                    return (string)Json.Deserialize<Dictionary<string, object>>(http.UploadString(Url + path, body))["error"];
-                }
-                for (int i = 0; ; i++)
-                {
-                    try { http.DownloadString(Url + "/"); break; }
-                    catch (WebException) when (i < 60 && !app.HasExited) { Thread.Sleep(1000); }
-                }
+                // A settings file with a push-to-talk key bound (Right Ctrl), in the window's own home.
+                string settings = Path.Combine(w.Data, "Misavia", "settings.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(settings));
+                File.WriteAllText(settings, "{\"AtcPttKey\":\"key:163\"}");
+                w.Start();
+                Dictionary<string, object> Ptt() => (Dictionary<string, object>)((Dictionary<string, object>)w.Get("/api/status")["atc"])["ptt"];
 
-                Assert.Null(Post("/api/atc/mode", "{\"mode\":\"voice\"}"));
-                Assert.Equal("Unknown ATC mode.", Post("/api/atc/mode", "{\"mode\":\"loud\"}"));
-                Assert.Equal("voice", ((Dictionary<string, object>)Get("/api/status")["atc"])["mode"]);
-                Assert.Null(Post("/api/settings/atc-choice", "{\"choice\":\"misavia\"}"));
+                Assert.Null(w.Post("/api/atc/mode", "{\"mode\":\"voice\"}"));
+                Assert.Equal("Unknown ATC mode.", w.Post("/api/atc/mode", "{\"mode\":\"loud\"}"));
+                Assert.Equal("voice", ((Dictionary<string, object>)w.Get("/api/status")["atc"])["mode"]);
+                Assert.Null(w.Post("/api/settings/atc-choice", "{\"choice\":\"misavia\"}"));
 
                 // The flight that would open a request is behind the licence check, so nothing is pending.
-                Assert.Equal("ATC isn't waiting for that request.", Post("/api/atc/request", "{\"request\":\"Taxi\"}"));
-                Assert.Equal("Unknown ATC request.", Post("/api/atc/request", "{\"request\":\"7\"}"));
-                Assert.Equal("ATC isn't waiting for a request.", Post("/api/atc/heard", "{\"text\":\"ready to taxi\"}"));
-                Assert.Equal("ATC isn't waiting for a request.", Post("/api/atc/heard", "{\"text\":\"ready for departure\"}"));
+                Assert.Equal("ATC isn't waiting for that request.", w.Post("/api/atc/request", "{\"request\":\"Taxi\"}"));
+                Assert.Equal("Unknown ATC request.", w.Post("/api/atc/request", "{\"request\":\"7\"}"));
+                Assert.Equal("ATC isn't waiting for a request.", w.Post("/api/atc/heard", "{\"text\":\"ready to taxi\"}"));
+                Assert.Equal("ATC isn't waiting for a request.", w.Post("/api/atc/heard", "{\"text\":\"ready for departure\"}"));
 
                 // A press held past a tap: the microphone hears nothing, and the page is told so.
-                Assert.Null(Post("/api/atc/ptt", "{\"down\":\"1\"}"));
+                Assert.Null(w.Post("/api/atc/ptt", "{\"down\":\"1\"}"));
                 Assert.Equal(true, Ptt()["talking"]);
                 Thread.Sleep(400);
-                Assert.Null(Post("/api/atc/ptt", "{\"down\":\"0\"}"));
+                Assert.Null(w.Post("/api/atc/ptt", "{\"down\":\"0\"}"));
                 for (int i = 0; i < 50 && !((string)Ptt()["result"] ?? "").StartsWith("No sound"); i++) Thread.Sleep(100);
                 Assert.StartsWith("No sound from the microphone.", (string)Ptt()["result"]);
 
                 Assert.Equal("Right Ctrl", Ptt()["binding"]);
-                Assert.Null(Post("/api/atc/ptt-learn", "{}"));
+                Assert.Null(w.Post("/api/atc/ptt-learn", "{}"));
                 Assert.Equal(true, Ptt()["learning"]);
-                Assert.Null(Post("/api/atc/ptt-clear", "{}"));
+                Assert.Null(w.Post("/api/atc/ptt-clear", "{}"));
                 Assert.Equal("", Ptt()["binding"]);
                 Assert.Contains("\"AtcPttKey\":\"\"", File.ReadAllText(settings));
-            }
-            finally
-            {
-                app.Kill();
-                app.WaitForExit();
-                xvfb?.Kill();
             }
         }
 

@@ -355,6 +355,97 @@ namespace MSFS.AutoPilot.Tests
             Assert.False(Exists(one));
         }
 
+        static AircraftProfile Helicopter()
+        {
+            var p = Stand.Single();
+            p.Name = "Test helicopter";
+            p.Helicopter = new HelicopterConfig
+            {
+                CollectiveEvent = "AXIS_COLLECTIVE_SET", MinRotorRpmPct = 90, LiftFastTo = 0.3, LiftRampPerSec = 0.05, CollectiveMax = 0.9,
+                CollectiveRatePerSec = 0.5, HoverHeightFt = 5, HoverHoldSec = 1, MaxAttitudeDeg = 8, AttitudePerKt = 1, DriftKi = 0.1,
+                PitchKp = 500, RollKp = 500, YawKp = 500, CyclicMax = 6000, PedalMax = 8000,
+            };
+            return p;
+        }
+
+        /// <summary>Connected to the stand-in the way the window connects, then flying this profile.</summary>
+        static FlightController Connected(AircraftProfile p)
+        {
+            var fc = new FlightController();
+            Assert.Null(fc.Connect());
+            Stand.Use(p);
+            return fc;
+        }
+
+        [Fact]
+        public void HoverTestLiftsHoversAndSetsDown()
+        {
+            Assert.Equal("Not connected to MSFS.", new FlightController().StartHoverTest());
+            Stand.Park();
+            using (var fc = Connected(Stand.Single()))
+            {
+                Assert.Equal("The hover test is for helicopters with a profile.", fc.StartHoverTest());
+                Stand.Use(Helicopter());
+                Stand.Set("AI CONTROLS", 1);
+                Assert.StartsWith("The sim's AI is flying this aircraft", fc.StartHoverTest());
+                Stand.Set("AI CONTROLS", 0);
+
+                // The rotor isn't at flying speed: stopped before anything moves.
+                Stand.Set("ROTOR RPM PCT:1", 50);
+                Assert.Null(fc.StartHoverTest());
+                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3));
+                Assert.Contains(FlightLog.RecentMessages(20), l => l.Contains("HOVER TEST STOPPED: rotor at 50% -- start the engine"));
+
+                Stand.Set("ROTOR RPM PCT:1", 100);
+                long mark = Stand.Mark();
+                Assert.Null(fc.StartHoverTest());
+                Assert.Equal("The hover test is already running.", fc.StartHoverTest());
+                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3));
+                Thread.Sleep(1000);                                                        // the collective comes up
+                Stand.Set(("SIM ON GROUND", 0), ("PLANE ALT ABOVE GROUND", 6));             // and it leaves the ground
+                Assert.True(Stand.Until(() => fc.HoverPhase == "hover", 3));
+                Stand.Set("PLANE ALT ABOVE GROUND", 9);                                    // at the hover height
+                Assert.True(Stand.Until(() => fc.HoverPhase == "descend", 10), "still " + fc.HoverPhase);
+                Stand.Set(("SIM ON GROUND", 1), ("PLANE ALT ABOVE GROUND", 4));             // down
+                Assert.True(Stand.Until(() => fc.HoverPhase == "done", 10), "still " + fc.HoverPhase);
+
+                var collective = Stand.Sent(mark, "AXIS_COLLECTIVE_SET");
+                Assert.True(collective.Max() > -16383 + 0.05 * 32766, "the collective never came up");
+                Assert.Equal(-16383, collective.Last());                                   // fully down at the end
+                Assert.NotEmpty(Stand.Sent(mark, "ELEVATOR_SET"));
+                var log = FlightLog.RecentMessages(100);
+                Assert.Contains(log, l => l.Contains("Hover test: off the ground at"));
+                Assert.Contains(log, l => l.Contains("Hover test: held 1 s -- setting down."));
+                Assert.Contains(log, l => l.Contains("Hover test: done -- collective down, controls centred."));
+            }
+            Stand.Park();
+        }
+
+        [Fact]
+        public void DisengageStopsTheHoverTestAndDisengageStuckLetsGoOfEverything()
+        {
+            Stand.Park();
+            Stand.Set("ROTOR RPM PCT:1", 100);
+            using (var fc = Connected(Helicopter()))
+            {
+                Assert.Null(fc.StartHoverTest());
+                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3));
+                fc.Disengage();
+                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3));
+                Assert.Contains(FlightLog.RecentMessages(20), l => l.Contains("HOVER TEST STOPPED: Disengage pressed"));
+
+                long mark = Stand.Mark();
+                fc.DisengageStuck();
+                Assert.True(Stand.Until(() => FlightLog.RecentMessages(5).Any(l => l.Contains("Disengage (stuck): done")), 10));
+                var sent = Stand.Events(mark);
+                Assert.Contains("AUTOPILOT_OFF 0", sent);
+                Assert.Contains("AILERON_SET 0", sent);
+                Assert.Contains("ELEVATOR_SET 0", sent);
+                Assert.Contains("RUDDER_SET 0", sent);
+            }
+            Stand.Park();
+        }
+
         [Fact]
         public void BrainFliesAPlannedCircuitFromTakeoffRollToAStop()
         {

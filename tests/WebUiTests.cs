@@ -1,66 +1,37 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
 namespace MSFS.AutoPilot.Tests
 {
-    /// <summary>The main window, started as a user starts it (under Xvfb), with its home in a temp folder and the
-    /// stand-in sim's world copied there; its web page driven over HTTP on loopback, as the page drives it.</summary>
-    public class WebUiWindow : IDisposable
+    /// <summary>The main window with the stand-in sim's world copied into its home; its web page driven over HTTP
+    /// on loopback, as the page drives it.</summary>
+    public class WebUiWindow : Window
     {
-        public const string Url = "http://localhost:8766/";
-        public readonly string Home = Exe.TempDir(), Data, World;
-        public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        readonly Process _app, _xvfb;
-        readonly StringBuilder _out = new StringBuilder();
+        public readonly string World;
 
         public WebUiWindow() : this(null) { }
 
         /// <param name="user">Variables laid over the world's user aircraft.</param>
         protected WebUiWindow(Dictionary<string, object> user)
         {
-            Data = Path.Combine(Home, ".local", "share");
             var world = (Dictionary<string, object>)Json.DeserializeObject(File.ReadAllText(Path.Combine(Exe.Dir, "world.json")));
             foreach (var kv in user ?? new Dictionary<string, object>()) ((Dictionary<string, object>)world["user"])[kv.Key] = kv.Value;
             File.WriteAllText(World = Path.Combine(Home, "world.json"), Json.Serialize(world));
             Seed();
-
-            string display = Environment.GetEnvironmentVariable("DISPLAY");
-            if (string.IsNullOrEmpty(display))
-            {
-                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", (display = ":97") + " -nolisten tcp") { UseShellExecute = false });
-                for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X97"); i++) Thread.Sleep(100);
-            }
-            // Another window still serving the port (a test run before this one) is waited out.
-            for (int i = 0; i < 60 && Answers(); i++) Thread.Sleep(2000);
-            var psi = new ProcessStartInfo("mono", "--debug MSFS.AutoPilot.exe")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Exe.Dir,
-            };
-            foreach (var (k, v) in new[] { ("HOME", Home), ("XDG_DATA_HOME", Data), ("XDG_CONFIG_HOME", Path.Combine(Home, ".config")),
-                ("DISPLAY", display), ("MONO_IOMAP", "all"), ("SIMCONNECT_WORLD", World), ("MISAVIA_SITE", "http://127.0.0.1:9") })
-                psi.EnvironmentVariables[k] = v;
-            _app = Process.Start(psi);
-            _app.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _app.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _app.BeginOutputReadLine(); _app.BeginErrorReadLine();
-            // Up once it answers and has connected to the sim.
-            Until(() => Answers() && (string)Get("api/status")["state"] != "Disconnected", "the window did not come up");
+            Start(("SIMCONNECT_WORLD", World), ("MISAVIA_SITE", "http://127.0.0.1:9"));
+            // Up once it has connected to the sim.
+            WaitFor(s => (string)s["state"] != "Disconnected", 60);
         }
 
         /// <summary>Files the try puts in the user's profile before the start.</summary>
-        protected virtual void Seed()
+        void Seed()
         {
             // The account's flag for the Aircraft tab, as a confirmed account leaves it.
             Directory.CreateDirectory(Path.Combine(Data, "Misavia"));
@@ -75,34 +46,6 @@ namespace MSFS.AutoPilot.Tests
             File.WriteAllBytes(Path.Combine(Data, "Misavia", "terrain", "10", "164_358.png"), Png(128));
             Directory.CreateDirectory(Path.Combine(Data, "Misavia", "tiles", "sat", "12", "656"));
             File.WriteAllBytes(Path.Combine(Data, "Misavia", "tiles", "sat", "12", "656", "1432.tile"), Png(7));
-        }
-
-        public string Output { get { lock (_out) return _out.ToString(); } }
-
-        bool Answers()
-        {
-            try { using (var c = new HttpClient { Timeout = TimeSpan.FromSeconds(3) }) c.GetAsync(Url).Wait(); return true; }
-            catch { return false; }
-        }
-
-        public void Until(Func<bool> ok, string what, int seconds = 60)
-        {
-            for (var sw = Stopwatch.StartNew(); !ok(); Thread.Sleep(500))
-                if (sw.Elapsed.TotalSeconds > seconds || (_app != null && _app.HasExited) || Output.Contains("Couldn't start the app window"))
-                    throw new Exception(what + ":\n" + Output);
-        }
-
-        public Dictionary<string, object> Get(string path) =>
-            (Dictionary<string, object>)Json.DeserializeObject(Http.GetStringAsync(path).Result);
-
-        /// <summary>Posts as the page does; returns the reply's error (null when done), or the status code when refused.</summary>
-        public string Post(string path, object body = null, params (string, string)[] headers)
-        {
-            var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(Json.Serialize(body ?? new { }), Encoding.UTF8, "application/json") };
-            foreach (var (k, v) in headers) req.Headers.Add(k, v);
-            var r = Http.SendAsync(req).Result;
-            if (r.StatusCode != HttpStatusCode.OK) return ((int)r.StatusCode).ToString();
-            return ((Dictionary<string, object>)Json.DeserializeObject(r.Content.ReadAsStringAsync().Result))["error"] as string;
         }
 
         /// <summary>A 256×256 grey PNG, each byte this value.</summary>
@@ -135,13 +78,6 @@ namespace MSFS.AutoPilot.Tests
         }
 
         static void Be(Stream s, uint v) { for (int i = 24; i >= 0; i -= 8) s.WriteByte((byte)(v >> i)); }
-
-        public void Dispose()
-        {
-            try { _app.Kill(); _app.WaitForExit(10000); } catch { }
-            try { _xvfb?.Kill(); } catch { }
-            Http.Dispose();
-        }
     }
 
     public class WebUiTests : IClassFixture<WebUiWindow>
