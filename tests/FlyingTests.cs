@@ -7,37 +7,27 @@ using Xunit;
 
 namespace MSFS.AutoPilot.Tests
 {
-    /// <summary>In-process tests share the stand-in's world and the current profile, so they run one at a time.</summary>
-    [CollectionDefinition("Sim")] public class SimCollection { }
-
     /// <summary>The stand-in sim as these tests drive it: its event log, its user aircraft's variables, the profile in use.</summary>
     static class Stand
     {
-        /// <summary>The stand-in reads world.json beside its own assembly, which the test runner shadow-copies to a
-        /// folder of its own: the world is put there, and the event log it names is written there.</summary>
-        static readonly string WorldDir = Path.GetDirectoryName(typeof(Microsoft.FlightSimulator.SimConnect.SimConnect).Assembly.Location);
-        static readonly string EventLog = Path.Combine(WorldDir, "simconnect-events.log");
+        static readonly string EventLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "simconnect-events.log");
         static InputEvents _vars;
 
-        static Stand()
-        {
-            string world = Path.Combine(WorldDir, "world.json");
-            if (!File.Exists(world)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "world.json"), world);
-        }
-
         /// <summary>Call before anything connects.</summary>
-        public static void Init() { }
+        public static void Init() { lock (EventLog) if (_vars == null) _vars = InputEvents.Open(_ => { }); }
 
         /// <summary>Where the event log ends now; Events(mark) reads what came after.</summary>
         public static long Mark() => File.Exists(EventLog) ? new FileInfo(EventLog).Length : 0;
 
-        public static List<string> Events(long mark)
+        public static List<string> Events(long mark, long end = long.MaxValue)
         {
             if (!File.Exists(EventLog)) return new List<string>();
             using (var f = new FileStream(EventLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
+                var bytes = new byte[Math.Max(0, Math.Min(end, f.Length) - mark)];
                 f.Seek(mark, SeekOrigin.Begin);
-                return new StreamReader(f).ReadToEnd().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                int n = f.Read(bytes, 0, bytes.Length);
+                return System.Text.Encoding.UTF8.GetString(bytes, 0, n).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
         }
 
@@ -46,11 +36,7 @@ namespace MSFS.AutoPilot.Tests
             Events(mark).Where(l => l.StartsWith(evt + " ")).Select(l => double.Parse(l.Substring(evt.Length + 1), System.Globalization.CultureInfo.InvariantCulture)).ToList();
 
         /// <summary>Sets a variable of the user aircraft in the stand-in's world, through the program's own input-events client.</summary>
-        public static void Set(string simVar, double value)
-        {
-            if (_vars == null) _vars = InputEvents.Open(_ => { });
-            _vars.SetVarUnit(simVar, value, "number");
-        }
+        public static void Set(string simVar, double value) => _vars.SetVarUnit(simVar, value, "number");
 
         public static void Set(params (string simVar, double value)[] vars) { foreach (var (v, x) in vars) Set(v, x); }
 
@@ -86,16 +72,12 @@ namespace MSFS.AutoPilot.Tests
             while (!done()) { if (DateTime.UtcNow > end) return false; Thread.Sleep(50); }
             return true;
         }
-
-        /// <summary>The log lines written since the mark.</summary>
-        public static List<string> LogSince(int mark) => FlightLog.RecentMessages(200).Skip(mark).ToList();
-        public static int LogMark() => FlightLog.RecentMessages(200).Count;
     }
 
-    [Collection("Sim")]
-    public class FlyingTests
+    public class FlyingTests : IDisposable
     {
         public FlyingTests() { Stand.Init(); }
+        public void Dispose() => Stand.Park();
 
         static RunwayInfo Runway(string name) => RunwayDatabase.GetRunwayEnds("KSEA", _ => { }).Single(r => r.Name == name);
 
@@ -237,10 +219,10 @@ namespace MSFS.AutoPilot.Tests
                 var brain = Brain(sim);
                 var rw = Runway("16L");
                 var (lat, lon) = GeoMath.Destination(rw.ThresholdLat, rw.ThresholdLon, GeoMath.NormalizeDeg(rw.HeadingTrue + 180), 20);
-                var route = new List<Waypoint> { new Waypoint("WP1", lat, lon, rw.ElevationFt + 3000, 110) };
+                var route = new List<Waypoint> { new Waypoint("WP1", lat, lon, rw.ElevationFt + 1400, 110) };
                 route.AddRange(FlightPlanBuilder.BuildPattern(rw.ThresholdLat, rw.ThresholdLon, rw.HeadingTrue, rw.ElevationFt, rw.LengthFt));
                 var (lat0, lon0) = GeoMath.Destination(lat, lon, 0, 10);
-                var cruise = At(lat0, lon0, rw.ElevationFt + 3000, 3000, 180, 110);
+                var cruise = At(lat0, lon0, rw.ElevationFt + 1400, 1400, 180, 110);   // under 1500 ft: no terrain look-ahead (no tiles here)
                 brain.ArmAirborne(cruise, rw, route);
 
                 brain.Tick(cruise, 0.1);
@@ -287,7 +269,6 @@ namespace MSFS.AutoPilot.Tests
                 Assert.True(Stand.Until(() => CrashDetector.DetectedWithin(10), 8), "no crash called");
                 Assert.StartsWith("stopped dead: from 60+ kt to 0 kt", CrashDetector.LastReason);
             }
-            Stand.Park();
         }
 
         /// <summary>Whether the stand-in's world still has this object (asked as the sim's own client would).</summary>
@@ -300,13 +281,14 @@ namespace MSFS.AutoPilot.Tests
                 sc.OnRecvSimobjectData += (_, d) => found = true;
                 sc.OnRecvException += (_, e) => found = false;
                 sc.AddToDataDefinition(Look.Pos, "PLANE LATITUDE", "degrees", Microsoft.FlightSimulator.SimConnect.SIMCONNECT_DATATYPE.FLOAT64, 0, Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_UNUSED);
-                sc.RegisterDataDefineStruct<double>(Look.Pos);
+                sc.RegisterDataDefineStruct<Lat>(Look.Pos);
                 sc.RequestDataOnSimObject(Look.Pos, Look.Pos, objectId, Microsoft.FlightSimulator.SimConnect.SIMCONNECT_PERIOD.ONCE, 0, 0, 0, 0);
                 Assert.True(Stand.Until(() => { if (handle.WaitOne(10)) sc.ReceiveMessage(); return found != null; }, 2));
                 return found.Value;
             }
         }
         enum Look { Pos = 1 }
+        struct Lat { public double Value; }
 
         [Fact]
         public void AiPilotsPlaceTheTestPilotAndNetworkTrafficAndTakeThemAway()
@@ -392,18 +374,20 @@ namespace MSFS.AutoPilot.Tests
 
                 // The rotor isn't at flying speed: stopped before anything moves.
                 Stand.Set("ROTOR RPM PCT:1", 50);
+                Assert.True(Stand.Until(() => fc.Sim.Latest.RotorRpmPct == 50, 2));
                 Assert.Null(fc.StartHoverTest());
-                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3));
+                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3), "still " + fc.HoverPhase);
                 Assert.Contains(FlightLog.RecentMessages(20), l => l.Contains("HOVER TEST STOPPED: rotor at 50% -- start the engine"));
 
                 Stand.Set("ROTOR RPM PCT:1", 100);
+                Assert.True(Stand.Until(() => fc.Sim.Latest.RotorRpmPct == 100, 2));
                 long mark = Stand.Mark();
                 Assert.Null(fc.StartHoverTest());
                 Assert.Equal("The hover test is already running.", fc.StartHoverTest());
-                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3));
+                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3), "still " + fc.HoverPhase);
                 Thread.Sleep(1000);                                                        // the collective comes up
                 Stand.Set(("SIM ON GROUND", 0), ("PLANE ALT ABOVE GROUND", 6));             // and it leaves the ground
-                Assert.True(Stand.Until(() => fc.HoverPhase == "hover", 3));
+                Assert.True(Stand.Until(() => fc.HoverPhase == "hover", 3), "still " + fc.HoverPhase);
                 Stand.Set("PLANE ALT ABOVE GROUND", 9);                                    // at the hover height
                 Assert.True(Stand.Until(() => fc.HoverPhase == "descend", 10), "still " + fc.HoverPhase);
                 Stand.Set(("SIM ON GROUND", 1), ("PLANE ALT ABOVE GROUND", 4));             // down
@@ -418,7 +402,6 @@ namespace MSFS.AutoPilot.Tests
                 Assert.Contains(log, l => l.Contains("Hover test: held 1 s -- setting down."));
                 Assert.Contains(log, l => l.Contains("Hover test: done -- collective down, controls centred."));
             }
-            Stand.Park();
         }
 
         [Fact]
@@ -429,9 +412,9 @@ namespace MSFS.AutoPilot.Tests
             using (var fc = Connected(Helicopter()))
             {
                 Assert.Null(fc.StartHoverTest());
-                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3));
+                Assert.True(Stand.Until(() => fc.HoverPhase == "lift", 3), "still " + fc.HoverPhase);
                 fc.Disengage();
-                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3));
+                Assert.True(Stand.Until(() => fc.HoverPhase == "stopped", 3), "still " + fc.HoverPhase);
                 Assert.Contains(FlightLog.RecentMessages(20), l => l.Contains("HOVER TEST STOPPED: Disengage pressed"));
 
                 long mark = Stand.Mark();
@@ -443,7 +426,6 @@ namespace MSFS.AutoPilot.Tests
                 Assert.Contains("ELEVATOR_SET 0", sent);
                 Assert.Contains("RUDDER_SET 0", sent);
             }
-            Stand.Park();
         }
 
         [Fact]
@@ -463,8 +445,8 @@ namespace MSFS.AutoPilot.Tests
                 Tick(On(rw, 0.1, 0, 40));
                 Tick(On(rw, 0.2, 0, 56));                  // rotate speed
                 Tick(On(rw, 0.3, 100, 70, 700));            // off the ground and climbing
-                foreach (var wp in route)                  // each leg captured as the aircraft reaches its point
-                    Tick(At(wp.Lat, wp.Lon, wp.TargetAltitudeMsl, wp.TargetAltitudeMsl - rw.ElevationFt, rw.HeadingTrue, wp.TargetIas));
+                FlyLegs(brain, rw, route);                 // each leg captured as the aircraft reaches its point
+                phases.Add(brain.Phase);
                 Tick(On(rw, -0.05, 15, 65, -500));          // short final, low: the flare
                 Tick(On(rw, 0.1, 5, 60, -200));
                 Tick(On(rw, 0.15, 0, 55));                 // touchdown: the rollout

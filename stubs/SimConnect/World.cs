@@ -49,7 +49,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
             string path = Environment.GetEnvironmentVariable("SIMCONNECT_WORLD");
             if (string.IsNullOrEmpty(path))
-                path = Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location) ?? ".", "world.json");
+                path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "world.json");
             lock (Gate)
             {
                 if (_loaded != null && _loadedPath == path) return _loaded;
