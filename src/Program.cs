@@ -395,7 +395,7 @@ namespace MSFS.AutoPilot
             }
 
             // Write the procedures of one airport:
-            //   --procedures <folder> <ICAO> [arrival] [approach]
+            //   --procedures <file> <ICAO> [waypoint ident] [waypoint region]
             int npi = Array.FindIndex(args, a => a.Equals("--procedures", StringComparison.OrdinalIgnoreCase));
             if (npi >= 0 && npi + 2 < args.Length)
             {
@@ -406,7 +406,7 @@ namespace MSFS.AutoPilot
             }
 
             // Sign a profile bundle in place, for updating the one bundled
-            // with the program: --sign-profiles <file> <keyfile> <keyid> <issued> [notice]
+            // with the program: --sign-profiles <folder> <keyfile> <out file> <version> [commit]
             int si2 = Array.FindIndex(args, a => a.Equals("--sign-profiles", StringComparison.OrdinalIgnoreCase));
             if (si2 >= 0 && si2 + 4 < args.Length)
             {

@@ -20,8 +20,11 @@ namespace MSFS.AutoPilot
         public static string SiteUrl(string path) =>
             (Environment.GetEnvironmentVariable("MISAVIA_SITE") ?? "https://misavia.com").TrimEnd('/') + path;
 
+        /// <summary>Mono's shell start can't open a web address, so on Unix the desktop's opener is handed it.</summary>
         public static void OpenInBrowser(string url) =>
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+                : new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
 
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         static readonly TimeSpan Every = TimeSpan.FromSeconds(5);

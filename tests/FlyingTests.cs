@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using World = Microsoft.FlightSimulator.SimConnect.World;
 
 namespace MSFS.AutoPilot.Tests
 {
@@ -425,6 +426,27 @@ namespace MSFS.AutoPilot.Tests
                 Assert.Contains("AILERON_SET 0", sent);
                 Assert.Contains("ELEVATOR_SET 0", sent);
                 Assert.Contains("RUDDER_SET 0", sent);
+            }
+        }
+
+        [Fact]
+        public void TheSimClosingIsReportedAsALostConnection()
+        {
+            using (var fc = Connected(Stand.Single()))
+            {
+                bool lost = false;
+                fc.Sim.Lost += () => lost = true;
+                World.Close();
+                try
+                {
+                    Assert.True(Stand.Until(() => lost, 3), "Lost not raised");
+                    var log = FlightLog.RecentMessages(20);
+                    Assert.Contains(log, l => l.Contains("Sim: the sim closed the connection."));
+                    Assert.Contains(log, l => l.Contains("Lost the connection to MSFS -- the sim closed or crashed."));
+                    Assert.False(fc.Sim.Stalled);                                          // lost, not waiting for data
+                    Assert.StartsWith("Couldn't connect to MSFS.", new FlightController().Connect());
+                }
+                finally { World.Start(); }
             }
         }
 

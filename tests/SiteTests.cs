@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -38,6 +40,12 @@ namespace MSFS.AutoPilot.Tests
                 Assert.Equal("Missing", ((Dictionary<string, object>)w.Status()["license"])["state"]);
                 // The one activation is all that reached the site: no traffic, job or route call went out.
                 Assert.Equal(1, site.Log.Split(new[] { "POST " }, StringSplitOptions.None).Length - 1);
+
+                // Site pages and the message's link go to the user's browser, which here only says what it was given.
+                Assert.Null(w.Post("/api/open", new { page = "signup" }));
+                Assert.Null(w.Post("/api/content/open", new { which = "message", id = ((Dictionary<string, object>)w.Status()["message"])["id"] }));
+                w.Until(() => w.Output.Contains("browser got " + site.Url + "/account/signup.php") && w.Output.Contains("browser got " + site.Url + "/news/"),
+                    "the pages never reached the browser");
             }
         }
 
@@ -83,6 +91,53 @@ namespace MSFS.AutoPilot.Tests
             }
         }
 
+        [Fact]
+        public void AProfileBundleNotSignedByTheProgramsKeyIsRefused()
+        {
+            using (var site = new Site())
+            {
+                // A bundle in every way acceptable but for its key: the envelope ProfileBundle.Sign writes, signed with the test's own.
+                var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+                byte[] payload = Encoding.UTF8.GetBytes(ser.Serialize(new Dictionary<string, object> { { "version", 99 }, { "commit", "test" },
+                    { "created", DateTime.UtcNow.ToString("o") }, { "profiles", new Dictionary<string, string> { { "cessna-172.json",
+                        ProfileBundle.WithoutNotes(File.ReadAllText(Path.Combine(Exe.Dir, "aircraft", "cessna-172.json"))) } } } }));
+                byte[] sig;
+                using (var rsa = new RSACryptoServiceProvider(2048)) sig = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                File.WriteAllText(Path.Combine(site.Folder, "app", "profiles.json"),
+                    ser.Serialize(new { payload = Convert.ToBase64String(payload), sig = Convert.ToBase64String(sig) }));
+                using (var w = Open(site, ("MISAVIA_SERVER_PROFILES", "1")))
+                {
+                    Assert.Contains("Profiles: first profiles.json server bundle refused -- bad signature.", w.Output);
+                    // "Check for changes" fetches it again, and refuses it again.
+                    Assert.Null(w.Post("/api/aircraft/refresh"));
+                    w.Until(() => w.Output.Contains("Profiles: downloaded profiles.json server bundle refused -- bad signature.")
+                        && site.Log.Split(new[] { "GET /app/profiles.json" }, StringSplitOptions.None).Length - 1 == 2, "no second refusal");
+                    // The aircraft folder's profiles stay in use, and nothing was saved to be used next time.
+                    Assert.Equal("installed (0)", w.Status()["profileBundle"]);
+                    Assert.False(File.Exists(Path.Combine(w.Data, "Misavia", "profiles", "profiles.json")));
+                }
+            }
+        }
+
+        [Fact]
+        public void NoFlightLogIsUploadedWithoutALicence()
+        {
+            var site = new Site();
+            using (site)
+            {
+                string data = Exe.TempDir();
+                Directory.CreateDirectory(Path.Combine(data, "Misavia"));
+                File.WriteAllText(Path.Combine(data, "Misavia", "settings.json"),
+                    new JavaScriptSerializer().Serialize(new NetworkSettings { Key = "AERO-ABCD-EFGH-JKMN-PQRS", ShareLogs = true }));
+                // No sim, so the console ends at once; on the way out the log is offered for upload.
+                var (_, output) = Exe.Run(new[] { "--console" }, "", ("XDG_DATA_HOME", data), ("MISAVIA_SITE", site.Url),
+                    ("SIMCONNECT_WORLD", Path.Combine(data, "none.json")));
+                Assert.Contains("Misavia closing.", output);
+            }
+            // Read once the stand-in has stopped, so its log is whole.
+            Assert.DoesNotContain("log-upload.php", site.Log);
+        }
+
         /// <summary>The site stand-in on a free loopback port, serving a new folder; its request log is kept.</summary>
         sealed class Site : IDisposable
         {
@@ -109,12 +164,17 @@ namespace MSFS.AutoPilot.Tests
 
         /// <summary>The main window pointed at the site; a message only this test's site serves tells this window's
         /// status from any other's.</summary>
-        static Window Open(Site site)
+        static Window Open(Site site, params (string, string)[] env)
         {
             string id = Guid.NewGuid().ToString("N");
-            File.WriteAllText(Path.Combine(site.Folder, "app", "message.json"), "{\"id\":\"" + id + "\",\"text\":\"Hello.\",\"level\":\"info\"}");
+            File.WriteAllText(Path.Combine(site.Folder, "app", "message.json"), "{\"id\":\"" + id + "\",\"text\":\"Hello.\",\"level\":\"info\",\"link\":\"/news/\"}");
             var w = new Window();
-            w.Start(("MISAVIA_SITE", site.Url));
+            // The user's browser for web pages: one that prints the address it was given.
+            Directory.CreateDirectory(Path.Combine(w.Data, "applications"));
+            File.WriteAllText(Path.Combine(w.Data, "applications", "say-url.desktop"), "[Desktop Entry]\nType=Application\nName=say-url\nExec=echo browser got %u\n");
+            Directory.CreateDirectory(Path.Combine(w.Home, ".config"));
+            File.WriteAllText(Path.Combine(w.Home, ".config", "mimeapps.list"), "[Default Applications]\nx-scheme-handler/http=say-url.desktop\n");
+            w.Start(new[] { ("MISAVIA_SITE", site.Url) }.Concat(env).ToArray());
             w.WaitFor(s => s["message"] is Dictionary<string, object> m && (string)m["id"] == id);
             return w;
         }

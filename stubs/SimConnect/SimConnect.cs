@@ -354,6 +354,14 @@ namespace Microsoft.FlightSimulator.SimConnect
                     }
         }
 
+        /// <summary>The sim closing (see World.Close): every open client is sent the quit message.</summary>
+        internal static void Quit()
+        {
+            List<SimConnect> clients;
+            lock (Clients) clients = Clients.ToList();
+            foreach (var c in clients) lock (c._gate) c.Post(() => c.OnRecvQuit?.Invoke(c, new SIMCONNECT_RECV()));
+        }
+
         // ---- AI objects ---------------------------------------------------------------------------
 
         public void AICreateNonATCAircraft(string szContainerTitle, string szTailNumber, SIMCONNECT_DATA_INITPOSITION InitPos, Enum RequestID) =>

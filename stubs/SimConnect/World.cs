@@ -1,13 +1,16 @@
 // Stand-in for the simulator itself: the world its client answers from, read from a JSON file
-// (world.json beside this assembly, or the file the environment variable SIMCONNECT_WORLD names),
+// (world.json beside the running program, or the file the environment variable SIMCONNECT_WORLD names),
 // and what the clients change in it for the rest of the process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
+
+[assembly: InternalsVisibleTo("MSFS.AutoPilot.Tests")]
 
 namespace Microsoft.FlightSimulator.SimConnect
 {
@@ -31,6 +34,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         public static readonly object Gate = new object();
         private static World _loaded;
         private static string _loadedPath;
+        private static bool _closed;
 
         /// <summary>Facility records by kind ("AIRPORT", "WAYPOINT", "VOR", "NDB"); children sit under their kind's name.</summary>
         public readonly Dictionary<string, object[]> Facilities = new Dictionary<string, object[]>(StringComparer.OrdinalIgnoreCase);
@@ -52,6 +56,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "world.json");
             lock (Gate)
             {
+                if (_closed) throw new COMException("No simulator: the sim has closed.", unchecked((int)0x80004005));
                 if (_loaded != null && _loadedPath == path) return _loaded;
                 try { _loaded = new World(path); _loadedPath = path; return _loaded; }
                 catch (Exception ex)
@@ -60,6 +65,17 @@ namespace Microsoft.FlightSimulator.SimConnect
                 }
             }
         }
+
+        /// <summary>The sim closes: every open client is sent the quit message (and otherwise left as it is), and new
+        /// connections fail as with no sim until <see cref="Start"/>.</summary>
+        public static void Close()
+        {
+            lock (Gate) _closed = true;
+            SimConnect.Quit();
+        }
+
+        /// <summary>The sim runs again: new connections reach the same world.</summary>
+        public static void Start() { lock (Gate) _closed = false; }
 
         private World(string path)
         {
